@@ -123,7 +123,10 @@ namespace Rebex.Net
             return Transfer(() =>
             {
                 if (remoteOffset > 0)
+                {
+                    SetType();
                     Command("REST " + remoteOffset);
+                }
                 return _client.OpenWrite(remotePath, DataType, false);
             }, sourceStream, true, length);
         }
@@ -248,9 +251,8 @@ namespace Rebex.Net
         /// </summary>
         public void CopyToAnotherServer(Ftp destination, string sourcePath, string destinationPath)
         {
-            string type = TransferType == FtpTransferType.Ascii ? "TYPE A" : "TYPE I";
-            destination.Command(type);
-            Command(type);
+            destination.SetType();
+            SetType();
             string passive = destination.Command("PASV").Description;
             Command("PORT " + Regex.Match(passive, @"\d+(,\d+){5}").Value);
             destination.Command("STOR " + destinationPath);
@@ -373,6 +375,12 @@ namespace Rebex.Net
                 }
                 return count;
             });
+        }
+
+        private void SetType()
+        {
+            // Sent through Execute, FluentFTP records the type and does not send it again.
+            Command(TransferType == FtpTransferType.Ascii ? "TYPE A" : "TYPE I");
         }
 
         private FtpResponse Command(string command)
