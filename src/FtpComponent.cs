@@ -1521,11 +1521,11 @@ namespace RebexFtpComponent
                 {
                     _ftp.SendCommand("SDPR REQ");
                     FtpResponse response = _ftp.ReadResponse();
-                    // The result is true when the reply code is 360 or when the description does
-                    // not start with the success phrase, ignoring case. Any other reply falls
+                    // The result is true when the reply code is 360 or when the description
+                    // starts with the success phrase, ignoring case. Any other reply falls
                     // through to the generic "not 502 unrecognized" check.
                     if (response.Code == 360 ||
-                        !response.Description.ToLower().StartsWith("SD Card Permission Request Successful".ToLower()))
+                        response.Description.ToLower().StartsWith("SD Card Permission Request Successful".ToLower()))
                     {
                         return true;
                     }
