@@ -110,7 +110,7 @@ namespace Rebex.Net
             while (!response.ToString().EndsWith("\r\n\r\n"))
                 response.Append((char)ReadExactly(stream, 1)[0]);
             string status = response.ToString().Split(' ')[1];
-            if (status == "407")
+            if (status == "401" || status == "407")
                 throw CredentialsRefused("The HTTP proxy refused the credentials.");
             if (status != "200")
                 throw new ProxySocketException($"The HTTP proxy refused the connection ({status}).");
