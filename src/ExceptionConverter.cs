@@ -38,8 +38,8 @@ namespace RebexFtpComponent
 
         public Exception Convert(FtpException exception, IProxySettings proxySettings)
         {
-            // A connect through a proxy that fails below FTP means the proxy can't be reached.
-            if (IsProxyUsed(proxySettings) && exception.InnerException is SocketException)
+            // A connect to a proxy that fails below FTP means the proxy can't be reached.
+            if (IsProxyUsed(proxySettings) && exception.Response == null && exception.InnerException is IOException)
                 return new WrongProxyIpException();
             return Convert(exception);
         }

@@ -62,7 +62,12 @@ namespace Rebex.Net
                 {
                     // FluentFTP asks for the working folder before anyone has logged in.
                 }
+                catch (IOException e)
+                {
+                    throw new FtpException($"Cannot connect to {host}:{port}: {e.Message}", null, e);
+                }
             });
+            // FluentFTP's log masking reads the credentials; Login sets the real ones.
             _client.Credentials = new NetworkCredential();
             State = FtpState.Ready;
         }
@@ -256,8 +261,9 @@ namespace Rebex.Net
             string passive = destination.Command("PASV").Description;
             Command("PORT " + Regex.Match(passive, @"\d+(,\d+){5}").Value);
             destination.Command("STOR " + destinationPath);
-            State = destination.State = FtpState.Transfer;
+            destination.State = FtpState.Transfer;
             Command("RETR " + sourcePath);
+            State = FtpState.Transfer;
             CheckReply(Run(() => _client.GetReply()));
             CheckReply(destination.Run(() => destination._client.GetReply()));
             State = destination.State = FtpState.Ready;
@@ -267,10 +273,17 @@ namespace Rebex.Net
         {
             if (State != FtpState.Transfer)
                 return;
-            _client.Config.ReadTimeout = timeout;
-            Run(() => _client.GetReply());
-            _client.Config.ReadTimeout = Timeout;
-            State = FtpState.Ready;
+            int timeoutBefore = Timeout;
+            Timeout = timeout;
+            try
+            {
+                Run(() => _client.GetReply());
+            }
+            finally
+            {
+                Timeout = timeoutBefore;
+                State = FtpState.Ready;
+            }
         }
 
         public FtpChecksumType[] GetSupportedChecksumTypes()

@@ -179,6 +179,7 @@ namespace FtpComponent.Tests
                 ((ProxySettings)badHost.ProxySetting).HostAddress = "not a host!";
                 Assert.Throws<WrongProxyIpException>(() => component.CheckProxySettings(badHost));
                 Assert.Throws<WrongProxyIpException>(() => component.CheckProxySettings(Settings(ProxyConnectionType.Socks4, PhoneServer.FreePort())));
+                Assert.Throws<WrongProxyIpException>(() => component.CheckProxySettings(Settings(ProxyConnectionType.Ftp, PhoneServer.FreePort())));
                 Assert.Throws<WrongProxyCredentialsException>(
                     () => component.CheckProxySettings(Settings(ProxyConnectionType.Socks5, _servers.Socks5Port, "wrong")));
                 Assert.Throws<WrongProxyCredentialsException>(
