@@ -272,11 +272,17 @@ namespace RebexFtpComponent
                 if (!ProxySocket.IsValidHost(ps.HostAddress))
                     throw new WrongProxyIpException();
                 // The probe connection to the proxy has a 60000 ms (one minute) timeout. It is
-                // closed right away and is only used to surface proxy errors before the real
-                // connect.
+                // closed right away, also when it fails, and is only used to surface proxy errors
+                // before the real connect.
                 var proxySocket = new ProxySocket(ftpProxy) { Timeout = 60000 };
-                proxySocket.Connect(ps.HostAddress, ps.Port);
-                proxySocket.Close();
+                try
+                {
+                    proxySocket.Connect(ps.HostAddress, ps.Port);
+                }
+                finally
+                {
+                    proxySocket.Close();
+                }
             }
             catch (ProxySocketException e)
             {
@@ -1069,9 +1075,9 @@ namespace RebexFtpComponent
         {
             Collection<IFileSystemItem> currentDirList =
                 GetDirectoryListing(GetParentDirPath(fullPath));
-            // The first listed item whose name the full path ends with is taken, in listing order.
-            // If there is no match, FileNotFoundException is thrown.
-            foreach (IFileSystemItem item in currentDirList.Where(item => fullPath.EndsWith(item.Name)))
+            // The first listed item whose name is the full path's last segment is taken, in listing
+            // order. If there is no match, FileNotFoundException is thrown.
+            foreach (IFileSystemItem item in currentDirList.Where(item => fullPath.EndsWith("/" + item.Name)))
             {
                 return (long) item.Size;
             }
@@ -1108,7 +1114,7 @@ namespace RebexFtpComponent
         {
             Collection<IFileSystemItem> currentDirList =
                 GetDirectoryListing(GetParentDirPath(fullPath));
-            foreach (IFileSystemItem item in currentDirList.Where(item => fullPath.EndsWith(item.Name)))
+            foreach (IFileSystemItem item in currentDirList.Where(item => fullPath.EndsWith("/" + item.Name)))
             {
                 return (DateTime) item.ModifiedTime;
             }
@@ -1350,8 +1356,14 @@ namespace RebexFtpComponent
                 // raised to subscribers. They are added back in finally.
                 RemoveEventHandlers();
                 ConnectToFtpProxyServer(settings.ProxySetting);
-                CheckFtpProxyCredentials(settings.GetProxyLoginSequence(), settings.ProxySetting);
-                CloseProxyTestConnection();
+                try
+                {
+                    CheckFtpProxyCredentials(settings.GetProxyLoginSequence(), settings.ProxySetting);
+                }
+                finally
+                {
+                    CloseProxyTestConnection();
+                }
             }
             finally
             {

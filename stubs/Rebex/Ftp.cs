@@ -215,8 +215,9 @@ namespace Rebex.Net
 
         public long GetFileLength(string path)
         {
+            // FluentFTP sends SIZE only to a server that lists it; sending it here brings the server's own reply.
             long length = Run(() => _client.GetFileSize(path));
-            return length >= 0 ? length : throw new FtpException(ToResponse(_client.LastReply));
+            return length >= 0 ? length : long.Parse(Command("SIZE " + path).Description);
         }
 
         public DateTime GetFileDateTime(string path)

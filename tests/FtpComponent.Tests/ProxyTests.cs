@@ -184,6 +184,9 @@ namespace FtpComponent.Tests
                     () => component.CheckProxySettings(Settings(ProxyConnectionType.Socks5, _servers.Socks5Port, "wrong")));
                 Assert.Throws<WrongProxyCredentialsException>(
                     () => component.CheckProxySettings(Settings(ProxyConnectionType.Http, _servers.HttpPort, "wrong")));
+                Assert.Throws<WrongProxyCredentialsException>(() => component.CheckProxySettings(
+                    Settings(ProxyConnectionType.Ftp, _servers.Phone.Port, "wrong", "USER %proxy_user%", "PASS %proxy_pass%")));
+                Assert.False(component.IsConnectionOpen());
 
                 component.OpenConnection();
                 Assert.Contains("USER phone", commands);
