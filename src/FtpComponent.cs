@@ -535,8 +535,9 @@ namespace RebexFtpComponent
                 // Chunked upload loop. PutFile and AppendFile with a length send at most
                 // mobileBufferSize bytes and return the count sent, so the running total grows one
                 // chunk per pass until it equals the file length. For example, 1,200,000 bytes in
-                // 512000-byte chunks takes three calls: 512000, then 1024000, then 1200000.
-                while (totalDataTransferred != stream.Length)
+                // 512000-byte chunks takes three calls: 512000, then 1024000, then 1200000. The first
+                // pass always runs, so an empty file is still created.
+                while (totalDataTransferred != stream.Length || isFirst)
                 {
                     // _isStopRequest is set by AbortTransfer. It is only checked between chunks,
                     // so a stop takes effect after the chunk in flight ends.

@@ -106,6 +106,9 @@ namespace FtpComponent.Tests
 
                 component.UploadFile(local, "/again.bin");
                 Assert.Equal(1200000, libraryProgress[libraryProgress.Count - 1]);
+
+                component.UploadMobileFile(LocalFile("empty.bin", 0), "/empty.bin");
+                Assert.True(File.Exists(_server.Local("empty.bin")));
             }
         }
 
