@@ -412,14 +412,13 @@ namespace RebexFtpComponent
                     // the last path segment, with a leading "SD>" removed. For example, "SD>a.jpg"
                     // becomes "a.jpg".
                     remotePath = remotePath.Replace("//", "/");
-                    string fileName1 = DSUtilities.IO.FileSystemUtilities.Path.GetFileName(remotePath);
-                    if (fileName1.StartsWith("SD>"))
+                    string fileName = Path.GetFileName(remotePath);
+                    if (fileName.StartsWith("SD>"))
                     {
-                        fileName1 = Path.GetFileName(fileName1.Substring(3));
+                        fileName = Path.GetFileName(fileName.Substring(3));
                     }
-                    var fileName = new[] { fileName1 }
-                        ;
-                    var json = JsonConvert.SerializeObject(fileName);
+                    var fileNames = new[] { fileName };
+                    var json = JsonConvert.SerializeObject(fileNames);
                     InformTransferManuallyStopped("{\"C\":" + json + "}");
                     stream.Close();
                 }
@@ -467,14 +466,14 @@ namespace RebexFtpComponent
                 SendFileSize((ulong) fileSize, remotePath);
                 _ftp.PutFile(stream, remotePath);
                 remotePath = remotePath.Replace("//", "/");
-                string fileName1 = DSUtilities.IO.FileSystemUtilities.Path.GetFileName(remotePath);
-                    if (fileName1.StartsWith("SD>"))
-                    {
-                        fileName1 = Path.GetFileName(fileName1.Substring(3));
-                    }
-                    var fileName =new[] { fileName1 };
-                    string  json = JsonConvert.SerializeObject(fileName);
-                    InformTransferManuallyStopped("{\"C\":" + json + "}");
+                string fileName = Path.GetFileName(remotePath);
+                if (fileName.StartsWith("SD>"))
+                {
+                    fileName = Path.GetFileName(fileName.Substring(3));
+                }
+                var fileNames = new[] { fileName };
+                string json = JsonConvert.SerializeObject(fileNames);
+                InformTransferManuallyStopped("{\"C\":" + json + "}");
             }
             catch (Exception e)
             {
@@ -486,17 +485,17 @@ namespace RebexFtpComponent
                 }
 
                 remotePath = remotePath.Replace("//", "/");
-                string fileName1 = DSUtilities.IO.FileSystemUtilities.Path.GetFileName(remotePath);
-                    if (fileName1.StartsWith("SD>"))
-                    {
-                        fileName1 = Path.GetFileName(fileName1.Substring(3));
-                    }
-                    var fileName =new[] { fileName1 };
-                    string json = JsonConvert.SerializeObject(fileName);
-                    // On failure, the notice uses the key "R" instead of "C" and is sent before
-                    // the exception is converted. The empty-file 552 case above returns before
-                    // this point, so it sends no notice at all.
-                    InformTransferManuallyStopped("{\"R\":" + json + "}");
+                string fileName = Path.GetFileName(remotePath);
+                if (fileName.StartsWith("SD>"))
+                {
+                    fileName = Path.GetFileName(fileName.Substring(3));
+                }
+                var fileNames = new[] { fileName };
+                string json = JsonConvert.SerializeObject(fileNames);
+                // On failure, the notice uses the key "R" instead of "C" and is sent before
+                // the exception is converted. The empty-file 552 case above returns before
+                // this point, so it sends no notice at all.
+                InformTransferManuallyStopped("{\"R\":" + json + "}");
                 
                 HandleException(e);
             }
@@ -562,14 +561,14 @@ namespace RebexFtpComponent
                     MobileProgressChanged?.Invoke(this, ftpEventArgs);
                 }
                 remotePath = remotePath.Replace("//", "/");
-                string fileName1 = DSUtilities.IO.FileSystemUtilities.Path.GetFileName(remotePath);
-                    if (fileName1.StartsWith("SD>"))
-                    {
-                        fileName1 = Path.GetFileName(fileName1.Substring(3));
-                    }
-                    var fileName =new[] { fileName1 };
-                    string json = JsonConvert.SerializeObject(fileName);
-                    InformTransferManuallyStopped("{\"C\":" + json + "}");
+                string fileName = Path.GetFileName(remotePath);
+                if (fileName.StartsWith("SD>"))
+                {
+                    fileName = Path.GetFileName(fileName.Substring(3));
+                }
+                var fileNames = new[] { fileName };
+                string json = JsonConvert.SerializeObject(fileNames);
+                InformTransferManuallyStopped("{\"C\":" + json + "}");
             }
             catch (Exception e)
             {
@@ -618,14 +617,14 @@ namespace RebexFtpComponent
                     stream.Close();
                 }
                 remotePath = remotePath.Replace("//", "/");
-                string fileName1 = DSUtilities.IO.FileSystemUtilities.Path.GetFileName(remotePath);
-                    if (fileName1.StartsWith("SD>"))
-                    {
-                        fileName1 = Path.GetFileName(fileName1.Substring(3));
-                    }
-                    var fileName =new[] { fileName1 };
-                    string json = JsonConvert.SerializeObject(fileName);
-                    InformTransferManuallyStopped("{\"C\":" + json + "}");
+                string fileName = Path.GetFileName(remotePath);
+                if (fileName.StartsWith("SD>"))
+                {
+                    fileName = Path.GetFileName(fileName.Substring(3));
+                }
+                var fileNames = new[] { fileName };
+                string json = JsonConvert.SerializeObject(fileNames);
+                InformTransferManuallyStopped("{\"C\":" + json + "}");
             }
             catch (Exception e)
             {
@@ -676,14 +675,14 @@ namespace RebexFtpComponent
                 _ftp.Settings.IgnorePassiveModeAddress = true;
                 _ftp.GetFile(remotePath, localPath);
                 remotePath = remotePath.Replace("//", "/");
-                string fileName1 = DSUtilities.IO.FileSystemUtilities.Path.GetFileName(remotePath);
-                    if (fileName1.StartsWith("SD>"))
-                    {
-                        fileName1 = Path.GetFileName(fileName1.Substring(3));
-                    }
-                    var fileName =new[] { fileName1 };
-                    string json = JsonConvert.SerializeObject(fileName);
-                    InformTransferManuallyStopped("{\"C\":" + json + "}");
+                string fileName = Path.GetFileName(remotePath);
+                if (fileName.StartsWith("SD>"))
+                {
+                    fileName = Path.GetFileName(fileName.Substring(3));
+                }
+                var fileNames = new[] { fileName };
+                string json = JsonConvert.SerializeObject(fileNames);
+                InformTransferManuallyStopped("{\"C\":" + json + "}");
             }
             catch (Exception e)
             {
@@ -699,14 +698,14 @@ namespace RebexFtpComponent
                 // local file must already hold exactly resumeOffset bytes.
                 _ftp.GetFile(remotePath, localPath, resumeOffset, resumeOffset);
                 remotePath = remotePath.Replace("//", "/");
-                string fileName1 = DSUtilities.IO.FileSystemUtilities.Path.GetFileName(remotePath);
-                    if (fileName1.StartsWith("SD>"))
-                    {
-                        fileName1 = Path.GetFileName(fileName1.Substring(3));
-                    }
-                    var fileName =new[] { fileName1 };
-                    string json = JsonConvert.SerializeObject(fileName);
-                    InformTransferManuallyStopped("{\"C\":" + json + "}");
+                string fileName = Path.GetFileName(remotePath);
+                if (fileName.StartsWith("SD>"))
+                {
+                    fileName = Path.GetFileName(fileName.Substring(3));
+                }
+                var fileNames = new[] { fileName };
+                string json = JsonConvert.SerializeObject(fileNames);
+                InformTransferManuallyStopped("{\"C\":" + json + "}");
             }
             catch (Exception e)
             {
