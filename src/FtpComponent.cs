@@ -1187,13 +1187,13 @@ namespace RebexFtpComponent
 
         public DateTime? GetDirLastModifiedDateTime(string dirPath, string dirName)
         {
-           System.Collections.Generic.IEnumerable<IFileSystemItem> dirListing = GetFileAndDirList(dirPath);
+            IEnumerable<IFileSystemItem> dirListing = GetFileAndDirList(dirPath);
             // Names are compared ignoring case. First throws InvalidOperationException when no
             // entry matches. This also leaves the working directory at dirPath.
             return dirListing.First(item => item.Name.Equals(dirName, StringComparison.OrdinalIgnoreCase)).ModifiedTime;
         }
 
-        private System.Collections.Generic.IEnumerable<IFileSystemItem> GetFileAndDirList(string dirPath)
+        private IEnumerable<IFileSystemItem> GetFileAndDirList(string dirPath)
         {
             ChangeWorkingDirectory(dirPath);
             return GetDirectoryListing(dirPath);
