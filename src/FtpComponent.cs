@@ -1241,8 +1241,8 @@ namespace RebexFtpComponent
                 {
                     // Replies 550 and 553 on the retry are ignored, so the modified time is left
                     // as the server has it.
-                    bool IsPartialTransferError = (e.Response != null && (e.Response.Code == 550 || e.Response.Code == 553));
-                    if (!IsPartialTransferError)
+                    bool isFileActionNotTaken = e.Response != null && (e.Response.Code == 550 || e.Response.Code == 553);
+                    if (!isFileActionNotTaken)
                         throw;
                 }
             }
