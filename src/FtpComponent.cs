@@ -744,8 +744,8 @@ namespace RebexFtpComponent
             {
                 // Paths that do not start with SD> are cut to their last segment, so the delete is
                 // resolved against the current working directory.
-                string fileName = path.StartsWith("SD>") ? path :  GetFileName(path);
-                DeleteDir(fileName, TraversalMode.Recursive);
+                string dirPath = path.StartsWith("SD>") ? path : GetFileName(path);
+                DeleteDir(dirPath, TraversalMode.Recursive);
             }
             catch (MultiFileOperationsNotAllowedException)
             {
