@@ -59,9 +59,8 @@ namespace RebexFtpComponent
 
         private void RaiseFtpTransferProgressChanged(FtpTransferProgressChangedEventArgs eventArgs)
         {
-            var handler = TransferProgressChanged;
             var ftpEventArgs = new TransferProgressChangedEventArgs(eventArgs.BytesTransferred);
-            handler?.Invoke(this, ftpEventArgs);
+            TransferProgressChanged?.Invoke(this, ftpEventArgs);
         }
 
         private void Ftp_CommandSent(object sender, FtpCommandSentEventArgs e)
@@ -71,8 +70,7 @@ namespace RebexFtpComponent
 
         private void RaiseCommandSent(string command)
         {
-            var handler = CommandSent;
-            handler?.Invoke(this, new CommandSentEventArgs(command));
+            CommandSent?.Invoke(this, new CommandSentEventArgs(command));
         }
 
         private void Ftp_ResponseRead(object sender, FtpResponseReadEventArgs e)
@@ -82,8 +80,7 @@ namespace RebexFtpComponent
 
         private void RaiseResponseReceived(string response)
         {
-            var handler = ResponseReceived;
-            handler?.Invoke(this, new ResponseReadEventArgs(response));
+            ResponseReceived?.Invoke(this, new ResponseReadEventArgs(response));
         }
 
         public event EventHandler<TransferProgressChangedEventArgs> TransferProgressChanged;
